@@ -29,7 +29,7 @@ namespace chartUpdate
         public void UpdateChart(String cellColumn, uint intRow, String newValue, bool axisValue)
         {
             // open embedded workbook using OpenXmlPackage version of Open
-            Stream workbookStream = wordProcessingDocument.MainDocumentPart.ChartParts.First().EmbeddedPackagePart.GetStream();
+            using (Stream workbookStream = wordProcessingDocument.MainDocumentPart.ChartParts.First().EmbeddedPackagePart.GetStream())
 
             //create the excel workbook to handle cells from word chart
             using (SpreadsheetDocument excelDoc = SpreadsheetDocument.Open(workbookStream, true))
