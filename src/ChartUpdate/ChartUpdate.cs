@@ -187,7 +187,7 @@ namespace chartUpdate
                 if (axisValue == true)
                 {
                     //get first Numeric Value within the series
-                    NumericValue nValue = series.Descendants<NumericValue>().First();
+                    NumericValue nValue = series.Descendants<CategoryAxisData>().First().Descendants<StringPoint>().ElementAt((int)intRow - 2).Descendants<NumericValue>().First();
 
                     //Change the text witin the elment to correct value
                     nValue.Text = cellValue;

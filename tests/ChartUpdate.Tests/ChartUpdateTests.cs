@@ -31,6 +31,23 @@ namespace chartUpdate
             Assert.Equal("20", Cell(sheet, "B2"));
             Assert.Equal("test", Cell(sheet, "A2"));
             Assert.Equal("20", Point<Values>(chart, 0, 0));
+            Assert.Equal("test", Point<CategoryAxisData>(chart, 0, 0));
+            Assert.Equal("Series 1", Point<SeriesText>(chart, 0, 0));
+        }
+
+        [Fact]
+        public void CategoryLabelGoesToTheCategoryPointOfItsRow()
+        {
+            string path = Copy();
+            var before = Read(path);
+            Update(path, ("A", 3, "x", true));
+
+            var (sheet, chart) = Read(path);
+            Assert.Equal("x", Cell(sheet, "A3"));
+            Assert.Equal(before.sheet.Descendants<Cell>().Where(c => c.CellReference != "A3").Select(c => c.OuterXml),
+                sheet.Descendants<Cell>().Where(c => c.CellReference != "A3").Select(c => c.OuterXml));
+            Assert.Equal(new[] { "Category 1", "x", "Category 3" }, Enumerable.Range(0, 3).Select(i => Point<CategoryAxisData>(chart, 0, i)));
+            Assert.Equal("Series 1", Point<SeriesText>(chart, 0, 0));
         }
 
         [Fact]
