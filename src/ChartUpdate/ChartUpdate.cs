@@ -125,7 +125,7 @@ namespace chartUpdate
                 Bar3DChart barChart3D = plotArea.Descendants<Bar3DChart>().FirstOrDefault();
 
                 //Navigates through the chart data to find the series containing the column name passed to the function then returns it
-                BarChartSeries series = barChart3D.Descendants<BarChartSeries>().Where(s => String.Compare(s.InnerText, "Sheet1!$" + cellColumn + "$1", true) > 0).First();
+                BarChartSeries series = barChart3D.Descendants<BarChartSeries>().Where(s => axisValue || String.Compare(s.SeriesText?.StringReference?.Formula?.Text, "Sheet1!$" + cellColumn + "$1", true) == 0).First();
 
                 //Check if value to be changed is a title or value within worksheet
                 if (axisValue == true)
@@ -140,7 +140,7 @@ namespace chartUpdate
                     StringCache stringCache = reference.Descendants<StringCache>().First();
 
                     //First(), FirstOrDefault and single are all the statments used to find confirmed unique indexes elements within each chart element structure
-                    StringPoint stringPoint = stringCache.Descendants<StringPoint>().First();
+                    StringPoint stringPoint = stringCache.Descendants<StringPoint>().Where(p => p.Index == intRow - 2).First();
 
                     //First(), FirstOrDefault and single are all the statments used to find confirmed unique indexes elements within each chart element structure
                     NumericValue val = stringPoint.Descendants<NumericValue>().First();
@@ -161,7 +161,7 @@ namespace chartUpdate
                     NumberingCache nCache = nReference.Descendants<NumberingCache>().First();
 
                     //find element containing value to be changed (row minus 2 as cache uses base of 0, but cells in worksheet start at row 2).
-                    NumericPoint nPoint = nCache.Descendants<NumericPoint>().ElementAt((int)intRow - 2);
+                    NumericPoint nPoint = nCache.Descendants<NumericPoint>().Where(p => p.Index == intRow - 2).First();
 
                     //First(), FirstOrDefault and single are all the statments used to fimd confirmed unique indexes elements within each chart element structure
                     NumericValue nValue = nPoint.Descendants<NumericValue>().First();
@@ -171,9 +171,10 @@ namespace chartUpdate
                 }
 
             }
-            catch
+            catch (Exception e)
             {
-                //do nothing if this exception happens
+                //the chart has no series or point for this cell, so tell the caller that the chart was not updated
+                throw new InvalidOperationException("Chart has no point for cell " + cellColumn + intRow, e);
             }
         }
 
@@ -182,12 +183,12 @@ namespace chartUpdate
             try
             {
                 ChartPart chartPart = mainDocPart.ChartParts.FirstOrDefault();
-                BarChartSeries series = chartPart.ChartSpace.Descendants<BarChartSeries>().Where(s => String.Compare(s.InnerText, "Sheet1!$" + cellColumn + "$1", true) > 0).First();
+                BarChartSeries series = chartPart.ChartSpace.Descendants<BarChartSeries>().Where(s => axisValue || String.Compare(s.SeriesText?.StringReference?.Formula?.Text, "Sheet1!$" + cellColumn + "$1", true) == 0).First();
 
                 if (axisValue == true)
                 {
-                    //get first Numeric Value within the series
-                    NumericValue nValue = series.Descendants<CategoryAxisData>().First().Descendants<StringPoint>().ElementAt((int)intRow - 2).Descendants<NumericValue>().First();
+                    //get the Numeric Value of the row's category point within the series
+                    NumericValue nValue = series.Descendants<CategoryAxisData>().First().Descendants<StringPoint>().Where(p => p.Index == intRow - 2).First().Descendants<NumericValue>().First();
 
                     //Change the text witin the elment to correct value
                     nValue.Text = cellValue;
@@ -198,7 +199,7 @@ namespace chartUpdate
                     DocumentFormat.OpenXml.Drawing.Charts.Values values = series.Descendants<DocumentFormat.OpenXml.Drawing.Charts.Values>().FirstOrDefault();
 
                     //find element containing value to be changed (row minus 2 as cache uses base of 0, but cells in worksheet start at row 2).
-                    NumericPoint nPoint = values.Descendants<NumericPoint>().ElementAt((int)intRow - 2);
+                    NumericPoint nPoint = values.Descendants<NumericPoint>().Where(p => p.Index == intRow - 2).First();
 
                     //First(), FirstOrDefault and single are all the statments used to fimd confirmed unique indexes elements within each chart element structure
                     NumericValue nValue = nPoint.Descendants<NumericValue>().First();
@@ -207,9 +208,10 @@ namespace chartUpdate
                     nValue.Text = cellValue;
                 }
             }
-            catch
+            catch (Exception e)
             {
-                //do nothing if this exception happens
+                //the chart has no series or point for this cell, so tell the caller that the chart was not updated
+                throw new InvalidOperationException("Chart has no point for cell " + cellColumn + intRow, e);
             }
         }
     }

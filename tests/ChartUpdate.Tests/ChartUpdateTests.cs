@@ -65,11 +65,36 @@ namespace chartUpdate
         }
 
         [Fact]
+        public void ValueAndLabelGoToThePointOfTheirRowInTheSeriesOfTheirColumn()
+        {
+            string path = Copy();
+            using (var doc = WordprocessingDocument.Open(path, true))
+            {
+                // Series C before series B, and B2 and A2 blank, which leaves no cached point for them.
+                BarChartSeries[] series = doc.MainDocumentPart.ChartParts.First().ChartSpace.Descendants<BarChartSeries>().ToArray();
+                series[0].Remove();
+                series[1].InsertAfterSelf(series[0]);
+                series[0].GetFirstChild<Values>().Descendants<NumericPoint>().First().Remove();
+                series[1].GetFirstChild<CategoryAxisData>().Descendants<StringPoint>().First().Remove();
+            }
+            Update(path, ("B", 3, "7", false), ("A", 3, "x", true));
+
+            var (_, chart) = Read(path);
+            Assert.Equal(new[] { "7", "3.5" }, Enumerable.Range(0, 2).Select(i => Point<Values>(chart, 1, i)));
+            Assert.Equal(new[] { "2.4", "4.4", "1.8" }, Enumerable.Range(0, 3).Select(i => Point<Values>(chart, 0, i)));
+            Assert.Equal(new[] { "x", "Category 3" }, Enumerable.Range(0, 2).Select(i => Point<CategoryAxisData>(chart, 0, i)));
+        }
+
+        [Fact]
         public void MissingCellsAreWrittenInReferenceOrderAndTheChartIsLeftAsItWas()
         {
             string path = Copy();
             string chartBefore = Read(path).chart.OuterXml;
-            Update(path, ("A", 1, "1", false), ("D", 2, "2", false), ("B", 5, "5", false));
+            ChartUpdate update = new ChartUpdate();
+            update.OpenTheDocuemnt(path);
+            foreach (var (column, row, value) in new[] { ("A", 1u, "1"), ("D", 2u, "2"), ("B", 5u, "5") })
+                Assert.Throws<InvalidOperationException>(() => update.UpdateChart(column, row, value, false));
+            update.CloseTheDocument();
 
             var (sheet, chart) = Read(path);
             Assert.Equal(new[] { "A1", "B1", "C1" }, References(sheet, 1));
