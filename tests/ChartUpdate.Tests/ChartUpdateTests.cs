@@ -70,7 +70,7 @@ namespace chartUpdate
             string path = Copy();
             using (var doc = WordprocessingDocument.Open(path, true))
             {
-                // Series C before series B, and B2 and A2 blank, which leaves no cached point for them.
+                // Series C before series B, and no cached point for B2 and A2, as when those cells are blank.
                 BarChartSeries[] series = doc.MainDocumentPart.ChartParts.First().ChartSpace.Descendants<BarChartSeries>().ToArray();
                 series[0].Remove();
                 series[1].InsertAfterSelf(series[0]);
