@@ -86,9 +86,9 @@ namespace chartUpdate
             string cellReference = columnName + rowIndex;
 
             // If there is not a cell with the specified column name, insert one.  
-            if (((Row)sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First()).Elements<Cell>().Where(c => c.CellReference.Value == columnName + rowIndex).Count() > 0)
+            if (sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First().Elements<Cell>().Where(c => c.CellReference.Value == columnName + rowIndex).Count() > 0)
             {
-                return ((Row)sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First()).Elements<Cell>().Where(c => c.CellReference.Value == cellReference).First();
+                return sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First().Elements<Cell>().Where(c => c.CellReference.Value == cellReference).First();
             }
             else
             {
@@ -96,7 +96,7 @@ namespace chartUpdate
                 Cell atCell = null;
 
                 {
-                    foreach (Cell cell in ((Row)sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First()).Elements<Cell>())
+                    foreach (Cell cell in sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First().Elements<Cell>())
                         if (string.Compare(cell.CellReference.Value, cellReference, true) > 0)
                         {
                             atCell = cell;
@@ -104,7 +104,7 @@ namespace chartUpdate
                         }
                 }
                 Cell newCell = new Cell() { CellReference = cellReference };
-                ((Row)sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First()).InsertBefore(newCell, atCell);
+                sheetData.Elements<Row>().Where(r => r.RowIndex == rowIndex).First().InsertBefore(newCell, atCell);
                 worksheet.Save();
                 return newCell;
             }
